@@ -17,7 +17,6 @@ using BepInEx;
 using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 

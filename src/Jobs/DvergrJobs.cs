@@ -376,9 +376,9 @@ namespace DvergrAllies.Jobs
         /// </summary>
         private void GuardTick()
         {
-            // The state reads Responding while any target is set, even an animal that is released
+            // The state reads Defending while any target is set, even an animal that is released
             // just below. The release shows as Idle on the next tick.
-            SetState(m_ai.m_targetCreature != null ? JobState.Responding : JobState.Idle);
+            SetState(m_ai.m_targetCreature != null ? JobState.Defending : JobState.Idle);
             var foe = m_ai.m_targetCreature;
             if (foe != null && IsAnimal(foe) && m_ai.m_timeSinceHurt > 10f)
             {

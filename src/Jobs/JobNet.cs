@@ -712,4 +712,24 @@ namespace DvergrAllies.Jobs
             }
         }
     }
+
+    // A worker's hover text also tells its job and state, what it carries and
+    // how its tool holds up.
+    [HarmonyPatch(typeof(Tameable), nameof(Tameable.GetHoverText))]
+    public static class JobHoverPatch
+    {
+        [HarmonyPostfix]
+        public static void Postfix(Tameable __instance, ref string __result)
+        {
+            if (!(__instance is DvergrTameable))
+            {
+                return;
+            }
+            DvergrJobs jobs = __instance.GetComponent<DvergrJobs>();
+            if (jobs != null)
+            {
+                __result += jobs.HoverLines();
+            }
+        }
+    }
 }

@@ -1,0 +1,53 @@
+/*
+ * A world for one test: the example host started on a fresh config folder, its output kept, and
+ * everything torn down again (world, patches, folder) when the test ends. Tests run one at a time,
+ * since the stand-ins are static like the game.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using DvergrAllies.Example;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DvergrAllies.Tests
+{
+    public sealed class World : IDisposable
+    {
+        public readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "dva-" + Guid.NewGuid().ToString("N"));
+        public readonly StringWriter Output = new StringWriter();
+        public readonly Host Host;
+
+        // Settings lines ("[Section]", "Key = value") are written into the config file before the start.
+        public World(params string[] settings)
+        {
+            Directory.CreateDirectory(ConfigDir);
+            if (settings.Length > 0) File.WriteAllLines(ConfigFile, settings);
+            Host = new Host(Output, ConfigDir);
+            Host.Start();
+        }
+
+        public string ConfigFile => Path.Combine(ConfigDir, PluginInfo.PLUGIN_GUID + ".cfg");
+
+        public void Run(params string[] commands) { foreach (var c in commands) Host.Run(c); }
+
+        // What the commands printed since the last call.
+        public string Said()
+        {
+            var s = Output.ToString();
+            Output.GetStringBuilder().Clear();
+            return s;
+        }
+
+        public static T Nearest<T>(Vector3 at) where T : Component =>
+            UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).OrderBy(c => Vector3.Distance(c.transform.position, at)).FirstOrDefault();
+
+        public void Dispose()
+        {
+            Host.Dispose();
+            Directory.Delete(ConfigDir, true);
+        }
+    }
+}
