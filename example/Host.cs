@@ -70,6 +70,7 @@ namespace DvergrAllies.Example
         public void Dispose()
         {
             EngineLoop.Reset();
+            Localization.m_instance = null;
             if (pluginGuid != null) new Harmony(pluginGuid).UnpatchAll(pluginGuid);
         }
 
@@ -218,7 +219,7 @@ namespace DvergrAllies.Example
                 switch (c.Kind)
                 {
                     case "window": output.WriteLine("== " + text + " =="); break;
-                    case "button": output.WriteLine("  [" + text + "]" + (c.Enabled ? "" : " (greyed)")); break;
+                    case "button": output.WriteLine("  [" + text + "]" + (c.Bold ? " (bold)" : "") + (c.Enabled ? "" : " (greyed)")); break;
                     case "field": output.WriteLine("  <" + text + ">"); break;
                     default: output.WriteLine("  " + text); break;
                 }

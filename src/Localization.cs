@@ -458,8 +458,8 @@ namespace DvergrAllies
                     {
                         // Merge parses the JSON before it touches any table, so a malformed file
                         // throws here and leaves nothing behind. Only that file is skipped.
-                        Merge(merged, language, File.ReadAllText(file, Encoding.UTF8), file);
-                        Jotunn.Logger.LogInfo("[DvergrAllies] Translation override loaded: " + language + "/" + Path.GetFileName(file));
+                        if (Merge(merged, language, File.ReadAllText(file, Encoding.UTF8), file))
+                            Jotunn.Logger.LogInfo("[DvergrAllies] Translation override loaded: " + language + "/" + Path.GetFileName(file));
                     }
                     catch (Exception ex)
                     {
@@ -471,8 +471,9 @@ namespace DvergrAllies
 
         // One JSON dictionary into the table for its language (created if that language had no table yet).
         // Keys come with or without a leading "$"; empty and non-string values are skipped, and keys the mod does
-        // not know are counted and left out, so a typo shows in the log instead of in the game.
-        private static void Merge(Dictionary<string, Dictionary<string, string>> merged, string language, string json, string source)
+        // not know are counted and left out, so a typo shows in the log instead of in the game. False when the language
+        // name is refused.
+        private static bool Merge(Dictionary<string, Dictionary<string, string>> merged, string language, string json, string source)
         {
             // This check covers embedded resources and override folders alike. "German" passes,
             // while "de" or "german" is rejected before its JSON is even parsed.
@@ -481,7 +482,7 @@ namespace DvergrAllies
                 // Valheim's language names start with a capital letter, so a lower-case folder ("de") would never
                 // be picked up by the game
                 Jotunn.Logger.LogWarning("[DvergrAllies] " + source + ": '" + language + "' is not a Valheim language name (e.g. German, Portuguese_Brazilian); skipped.");
-                return;
+                return false;
             }
 
             // JObject.Parse throws on malformed JSON or on a top-level value that is not an
@@ -533,6 +534,7 @@ namespace DvergrAllies
             {
                 Jotunn.Logger.LogWarning(String.Format("[DvergrAllies] {0}: {1} unknown key(s) ignored.", source, unknown));
             }
+            return true;
         }
 
         // The full English token set as a JSON file in the override folder, rewritten on every start (it only

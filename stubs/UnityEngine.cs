@@ -69,10 +69,15 @@ namespace UnityEngine
                 foreach (var f in p.Key.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
                 {
                     // Fields of the engine's own base classes, read-only and non-serialized ones
-                    // are not part of what a prefab carries.
-                    if (f.IsInitOnly || f.IsNotSerialized || (f.DeclaringType.Namespace ?? "").StartsWith("UnityEngine")) { continue; }
+                    // are not part of what a prefab carries, nor are sets and dictionaries; a list
+                    // is copied into a list of the clone's own.
+                    var ft = f.FieldType;
+                    bool list = ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>);
+                    if (f.IsInitOnly || f.IsNotSerialized || (f.DeclaringType.Namespace ?? "").StartsWith("UnityEngine")
+                        || (ft.IsGenericType && !list)) { continue; }
                     var v = f.GetValue(p.Key);
                     if (v is Object o && map.TryGetValue(o, out var counterpart)) { v = counterpart; }
+                    else if (list && v != null) { v = Activator.CreateInstance(ft, v); }
                     f.SetValue(p.Value, v);
                 }
             }
@@ -915,8 +920,8 @@ namespace UnityEngine
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecorder.Record("label", new GUIContent(text));
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUIRecorder.Record("label", content);
 
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecorder.Button(new GUIContent(text));
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUIRecorder.Button(content);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecorder.Button(new GUIContent(text), style);
+        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUIRecorder.Button(content, style);
 
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) =>
             GUIRecorder.TextField(text, maxLength);
@@ -1016,6 +1021,7 @@ namespace UnityEngine
             public string Text;
             public string Tooltip;
             public bool Enabled;
+            public bool Bold;            // drawn in a bold style, as a chosen or main button is
             public int Window;
         }
 
@@ -1073,9 +1079,10 @@ namespace UnityEngine
             return c;
         }
 
-        internal static bool Button(GUIContent content)
+        internal static bool Button(GUIContent content, GUIStyle style)
         {
             var c = Record("button", content);
+            c.Bold = style != null && (style.fontStyle == FontStyle.Bold || style.fontStyle == FontStyle.BoldAndItalic);
             var plain = Plain(c.Text);
             buttonsSeen.TryGetValue(plain, out int n);
             buttonsSeen[plain] = ++n;

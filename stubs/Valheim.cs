@@ -908,7 +908,11 @@ public class Player : Humanoid
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { m_messages.Add(msg); }
 
-    public void AddKnownItem(ItemDrop.ItemData item) { m_knownMaterial.Add(item.m_shared.m_name); }
+    // A name not known before is recorded and announced as a new item.
+    public void AddKnownItem(ItemDrop.ItemData item)
+    {
+        if (m_knownMaterial.Add(item.m_shared.m_name)) Message(MessageHud.MessageType.TopLeft, "New item: " + Localization.instance.Localize(item.m_shared.m_name));
+    }
 
     // Whether the player's own keys reach the game: not while a game panel is up or the player is dead.
     public bool TakeInput() { return !IsDead() && !Menu.IsVisible() && !InventoryGui.IsVisible() && !Minimap.IsOpen(); }

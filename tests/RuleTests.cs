@@ -12,7 +12,7 @@ namespace DvergrAllies.Tests
             foreach (JobKind k in Enum.GetValues(typeof(JobKind)))
             {
                 bool work = k == JobKind.Woodcutter || k == JobKind.Miner || k == JobKind.Fisher || k == JobKind.Hunter;
-                Assert.Equal(work, JobRules.IsWork(k));
+                Assert.Equal(work || k == JobKind.Guard, JobRules.IsWork(k));
                 Assert.Equal(work, JobRules.NeedsTool(k));
                 Assert.Equal(work, JobRules.NeedsChest(k));
                 Assert.Equal(work && k != JobKind.Fisher, JobRules.NeedsArg(k));

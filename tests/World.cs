@@ -18,11 +18,14 @@ namespace DvergrAllies.Tests
     {
         public readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "dva-" + Guid.NewGuid().ToString("N"));
         public readonly StringWriter Output = new StringWriter();
-        public readonly Host Host;
+        public Host Host { get; private set; }
+        private readonly TextWriter console = Console.Out;
 
-        // Settings lines ("[Section]", "Key = value") are written into the config file before the start.
+        // The plug-in's log lines land in Output too. Settings lines ("[Section]", "Key = value")
+        // are written into the config file before the start.
         public World(params string[] settings)
         {
+            Console.SetOut(Output);
             Directory.CreateDirectory(ConfigDir);
             if (settings.Length > 0) File.WriteAllLines(ConfigFile, settings);
             Host = new Host(Output, ConfigDir);
@@ -31,9 +34,17 @@ namespace DvergrAllies.Tests
 
         public string ConfigFile => Path.Combine(ConfigDir, PluginInfo.PLUGIN_GUID + ".cfg");
 
+        // The next start: the game quits and starts again on the same config folder.
+        public void Restart()
+        {
+            Host.Dispose();
+            Host = new Host(Output, ConfigDir);
+            Host.Start();
+        }
+
         public void Run(params string[] commands) { foreach (var c in commands) Host.Run(c); }
 
-        // What the commands printed since the last call.
+        // What the commands and the plug-in printed since the last call.
         public string Said()
         {
             var s = Output.ToString();
@@ -47,6 +58,7 @@ namespace DvergrAllies.Tests
         public void Dispose()
         {
             Host.Dispose();
+            Console.SetOut(console);
             Directory.Delete(ConfigDir, true);
         }
     }

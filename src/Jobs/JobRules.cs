@@ -27,10 +27,10 @@ namespace DvergrAllies.Jobs
             k == JobKind.Woodcutter || k == JobKind.Miner || k == JobKind.Hunter;
 
         /// <summary>
-        /// Relies on JobKind's declared order: Woodcutter and every kind declared after it count as
+        /// Relies on JobKind's declared order: Guard and every kind declared after it count as
         /// work.
         /// </summary>
-        public static bool IsWork(JobKind k) => k >= JobKind.Woodcutter;
+        public static bool IsWork(JobKind k) => k >= JobKind.Guard;
 
         public static string ToolSkill(JobKind k)
         {
