@@ -644,7 +644,7 @@ public class TreeLog : Breakable
 
 public class MineRock : Breakable
 {
-    public float m_health = 50f;
+    public float m_health = 60f;
     public int m_minToolTier;
     public DropTable m_dropItems = new DropTable();
 
@@ -654,16 +654,9 @@ public class MineRock : Breakable
     protected override void Broken() { m_dropItems.Drop(transform.position); }
 }
 
-public class MineRock5 : Breakable
+// The game's rock of several parts; here it breaks as one, like MineRock.
+public class MineRock5 : MineRock
 {
-    public float m_health = 60f;
-    public int m_minToolTier;
-    public DropTable m_dropItems = new DropTable();
-
-    protected override Skills.SkillType Takes => Skills.SkillType.Pickaxes;
-    protected override int MinTier => m_minToolTier;
-    protected override float MaxHealth => m_health;
-    protected override void Broken() { m_dropItems.Drop(transform.position); }
 }
 
 public class Destructible : Breakable

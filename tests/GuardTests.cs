@@ -24,8 +24,9 @@ namespace DvergrAllies.Tests
         private static DvergrJobs Woodcutter(World w)
         {
             var jobs = TamedDvergr(w);
-            w.Run("spawn piece_chest_wood 4 3", "give AxeStone", "alt-e", "click Woodcutter", "click Choose", "click Wood",
-                "click Choose #2", "click Chest", "click Give a tool", "click Give Stone axe", "wait 1", "click Start", "key Escape");
+            w.Run("spawn piece_chest_wood 4 3", "give AxeStone");
+            w.Order("Woodcutter", "Wood", "Stone axe");
+            w.Run("key Escape");
             Assert.Equal(JobKind.Woodcutter, jobs.Kind);
             return jobs;
         }

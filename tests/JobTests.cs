@@ -17,15 +17,6 @@ namespace DvergrAllies.Tests
 {
     public class JobTests
     {
-        // Alt+E on the Dverger, the job, its target (a fisher has no target picker), the chest, the tool, Start.
-        private static void Order(World w, string job, string target, string tool)
-        {
-            w.Run("alt-e", "click " + job);
-            if (target != null) w.Run("click Choose", "click " + target, "click Choose #2");
-            else w.Run("click Choose");
-            w.Run("click Chest", "click Give a tool", "click Give " + tool, "wait 1", "click Start");
-        }
-
         // A tamed Dverger beside the player, a chest, and the tool in the player's bag.
         private static void Setup(World w, float x, string tool, params string[] more)
         {
@@ -76,7 +67,7 @@ namespace DvergrAllies.Tests
             using (var log = new Log())
             {
                 Setup(w, 0, "AxeStone", "spawn Beech1 10 6", "spawn Beech1 8 -6");
-                Order(w, "Woodcutter", "Wood", "Stone axe");
+                w.Order("Woodcutter", "Wood", "Stone axe");
                 w.Run("screen");
                 Assert.Contains("Now: Woodcutter (Wood): walking", w.Said());
                 var seen = Watch(w, 90);
@@ -102,7 +93,7 @@ namespace DvergrAllies.Tests
             using (var log = new Log())
             {
                 Setup(w, 0, "PickaxeAntler", "spawn rock4_copper 10 6");
-                Order(w, "Miner", "Copper ore", "Antler pickaxe");
+                w.Order("Miner", "Copper ore", "Antler pickaxe");
                 w.Run("wait 40");
                 var look = Look(w);
                 Assert.Equal(3, Count(look, "CopperOre"));
@@ -128,7 +119,7 @@ namespace DvergrAllies.Tests
             using (var log = new Log())
             {
                 Setup(w, 48, "FishingRod");
-                Order(w, "Fisher", null, "Fishing rod");
+                w.Order("Fisher", null, "Fishing rod");
                 var seen = Watch(w, 25);
                 Assert.Contains(seen, h => h.Contains("Fisher: walking"));
                 Assert.Contains(seen, h => h.Contains("Fisher: working"));
@@ -152,7 +143,7 @@ namespace DvergrAllies.Tests
             using (var log = new Log())
             {
                 Setup(w, 0, "Bow", "spawn Deer 25 10", "give ArrowWood 50", "store ArrowWood");
-                Order(w, "Hunter", "Deer", "Crude bow");
+                w.Order("Hunter", "Deer", "Crude bow");
                 w.Run("wait 60");
                 var look = Look(w);
                 Assert.DoesNotContain("Deer at", look);
@@ -175,7 +166,7 @@ namespace DvergrAllies.Tests
                 using (var w = new World(settings))
                 {
                     Setup(w, 0, tool, things);
-                    Order(w, job, target, toolName);
+                    w.Order(job, target, toolName);
                     w.Run("wait 15");
                     Assert.EndsWith(": " + reads, Regex.Replace(Hover(), "<[^>]+>", "").Split('\n')[2]);
                     Assert.True(Vector3.Distance(Worker().transform.position, new Vector3(2f, 32f, 0f)) < 1f);
@@ -196,7 +187,7 @@ namespace DvergrAllies.Tests
             using (var w = new World("[Jobs]", "ChestRetry = 3"))
             {
                 Setup(w, 0, "AxeStone", "spawn Beech1 10 6", "give Stone 500", "store Stone");
-                Order(w, "Woodcutter", "Wood", "Stone axe");
+                w.Order("Woodcutter", "Wood", "Stone axe");
                 w.Run("wait 40");
                 Assert.Contains("Woodcutter (Wood): chest full", Hover());
                 var look = Look(w);
@@ -220,7 +211,7 @@ namespace DvergrAllies.Tests
             {
                 Setup(w, 0, "AxeStone", "spawn Beech1 10 6");
                 Host.Player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "AxeStone").m_durability = 3f;
-                Order(w, "Woodcutter", "Wood", "Stone axe");
+                w.Order("Woodcutter", "Wood", "Stone axe");
                 w.Run("wait 20");
                 Assert.Contains("Woodcutter (Wood): tool broken", Hover());
                 Assert.Contains("Stone axe 0%", Hover());
@@ -242,7 +233,7 @@ namespace DvergrAllies.Tests
             using (var log = new Log())
             {
                 Setup(w, 48, "FishingRod", "give FishingBait 30", "store FishingBait");
-                Order(w, "Fisher", null, "Fishing rod");
+                w.Order("Fisher", null, "Fishing rod");
                 // The time of each catch, from the stats lines.
                 var caught = new List<float>();
                 for (int i = 0; i < 60 / Host.Frame && caught.Count < 4; i++)
@@ -274,7 +265,7 @@ namespace DvergrAllies.Tests
             using (var log = new Log())
             {
                 Setup(w, 0, "Bow", "spawn Deer 25 10", "give ArrowWood 51");
-                Order(w, "Hunter", "Deer", "Crude bow");
+                w.Order("Hunter", "Deer", "Crude bow");
                 w.Run("wait 5");
                 Assert.Contains("Hunter (Deer): needs arrows in its chest", Hover());
 

@@ -44,6 +44,15 @@ namespace DvergrAllies.Tests
 
         public void Run(params string[] commands) { foreach (var c in commands) Host.Run(c); }
 
+        // Alt+E on the Dvergr, the job, its target (a fisher has no target picker), the chest, the tool, Start.
+        public void Order(string job, string target, string tool)
+        {
+            Run("alt-e", "click " + job);
+            if (target != null) Run("click Choose", "click " + target, "click Choose #2");
+            else Run("click Choose");
+            Run("click Chest", "click Give a tool", "click Give " + tool, "wait 1", "click Start");
+        }
+
         // What the commands and the plug-in printed since the last call.
         public string Said()
         {
