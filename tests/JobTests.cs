@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DvergrAllies.Example;
@@ -48,23 +47,12 @@ namespace DvergrAllies.Tests
 
         private static string Look(World w) { w.Said(); w.Run("look"); return w.Said(); }
 
-        // The plug-in's log lines (stats among them), kept while the test runs.
-        private sealed class Log : IDisposable
-        {
-            private readonly TextWriter was = Console.Out;
-            private readonly StringWriter text = new StringWriter();
-            public Log() { Console.SetOut(text); }
-            public override string ToString() => text.ToString();
-            public void Dispose() { Console.SetOut(was); }
-        }
-
         private static string Stats(string what, string item) => $"stats: tamer {Host.Player.GetPlayerID()} {what} {item}: ";
 
         [Fact]
         public void Woodcutter_FellsTheBeechesAndHaulsTheWoodToTheChest()
         {
             using (var w = new World())
-            using (var log = new Log())
             {
                 Setup(w, 0, "AxeStone", "spawn Beech1 10 6", "spawn Beech1 8 -6");
                 w.Order("Woodcutter", "Wood", "Stone axe");
@@ -81,8 +69,8 @@ namespace DvergrAllies.Tests
                 int worn = int.Parse(Regex.Match(look, @"Stone axe (\d+)%").Groups[1].Value);
                 Assert.InRange(worn, 1, 99);
                 Assert.Null(World.Nearest<TreeBase>(Vector3.zero));
-                Assert.Contains(Stats("felled", "Wood") + "4", log.ToString());
-                Assert.Contains(Stats("deposited", "Wood") + wood, log.ToString());
+                Assert.Contains(Stats("felled", "Wood") + "4", w.Log);
+                Assert.Contains(Stats("deposited", "Wood") + wood, w.Log);
             }
         }
 
@@ -90,7 +78,6 @@ namespace DvergrAllies.Tests
         public void Miner_BreaksCopperRocksForTheChosenOre()
         {
             using (var w = new World())
-            using (var log = new Log())
             {
                 Setup(w, 0, "PickaxeAntler", "spawn rock4_copper 10 6");
                 w.Order("Miner", "Copper ore", "Antler pickaxe");
@@ -100,15 +87,15 @@ namespace DvergrAllies.Tests
                 Assert.Equal(0, Count(look, "Stone"));
                 Assert.Contains("on the ground: Stone x2", look);
                 Assert.Contains("[swings swing_pickaxe]", look);
-                Assert.Contains(Stats("mined", "CopperOre") + "1", log.ToString());
-                Assert.Contains(Stats("deposited", "CopperOre") + "3", log.ToString());
+                Assert.Contains(Stats("mined", "CopperOre") + "1", w.Log);
+                Assert.Contains(Stats("deposited", "CopperOre") + "3", w.Log);
 
                 // Stone now: what the first rock left, then a second rock's.
                 w.Run("spawn rock4_copper -10 6", "alt-e", "click Choose", "click Stone", "click Start", "wait 60");
                 look = Look(w);
                 Assert.Equal(4, Count(look, "Stone"));
                 Assert.Equal(3, Count(look, "CopperOre"));
-                Assert.Contains(Stats("mined", "Stone") + "1", log.ToString());
+                Assert.Contains(Stats("mined", "Stone") + "1", w.Log);
             }
         }
 
@@ -116,7 +103,6 @@ namespace DvergrAllies.Tests
         public void Fisher_CatchesTheFishTheTableNamesForTheShoreAndCarriesItHome()
         {
             using (var w = new World("[Jobs]", "CarryLimit = 3", "[Fishing]", "FishInterval = 5", "FishTable = Meadows:Fish3;Ocean:Fish1"))
-            using (var log = new Log())
             {
                 Setup(w, 48, "FishingRod");
                 w.Order("Fisher", null, "Fishing rod");
@@ -131,8 +117,8 @@ namespace DvergrAllies.Tests
                 Assert.Equal(3, Count(look, "Fish3"));
                 Assert.Equal(0, Count(look, "Fish1"));
                 Assert.DoesNotContain("[swings", look);
-                Assert.Contains(Stats("fish", "Fish3") + "3", log.ToString());
-                Assert.Contains(Stats("deposited", "Fish3") + "3", log.ToString());
+                Assert.Contains(Stats("fish", "Fish3") + "3", w.Log);
+                Assert.Contains(Stats("deposited", "Fish3") + "3", w.Log);
             }
         }
 
@@ -140,7 +126,6 @@ namespace DvergrAllies.Tests
         public void Hunter_ShootsTheDeerAndBringsMeatAndHideHome()
         {
             using (var w = new World())
-            using (var log = new Log())
             {
                 Setup(w, 0, "Bow", "spawn Deer 25 10", "give ArrowWood 50", "store ArrowWood");
                 w.Order("Hunter", "Deer", "Crude bow");
@@ -150,9 +135,9 @@ namespace DvergrAllies.Tests
                 Assert.Equal(1, Count(look, "RawMeat"));
                 Assert.Equal(1, Count(look, "DeerHide"));
                 Assert.Contains("[swings Bow]", look);
-                Assert.Contains(Stats("kills", "Deer") + "1", log.ToString());
-                Assert.Contains(Stats("deposited", "RawMeat") + "1", log.ToString());
-                Assert.Contains(Stats("deposited", "DeerHide") + "1", log.ToString());
+                Assert.Contains(Stats("kills", "Deer") + "1", w.Log);
+                Assert.Contains(Stats("deposited", "RawMeat") + "1", w.Log);
+                Assert.Contains(Stats("deposited", "DeerHide") + "1", w.Log);
             }
         }
 
@@ -230,7 +215,6 @@ namespace DvergrAllies.Tests
         public void Fisher_BaitFromTheChestHalvesTheWaitOneACatchAndStaysOut()
         {
             using (var w = new World("[Jobs]", "CarryLimit = 2", "[Fishing]", "FishInterval = 10"))
-            using (var log = new Log())
             {
                 Setup(w, 48, "FishingRod", "give FishingBait 30", "store FishingBait");
                 w.Order("Fisher", null, "Fishing rod");
@@ -239,7 +223,7 @@ namespace DvergrAllies.Tests
                 for (int i = 0; i < 60 / Host.Frame && caught.Count < 4; i++)
                 {
                     w.Host.Frames(1);
-                    if (Regex.Matches(log.ToString(), @"fish Fish1: \d+").Count > caught.Count) caught.Add(Time.time);
+                    if (Regex.Matches(w.Log, @"fish Fish1: \d+").Count > caught.Count) caught.Add(Time.time);
                 }
                 Assert.Equal(4, caught.Count);
                 Assert.InRange(caught[1] - caught[0], 9.5f, 10.5f);   // no bait on the first trip
@@ -254,7 +238,7 @@ namespace DvergrAllies.Tests
                 look = Look(w);
                 Assert.Equal(18, Count(look, "FishingBait"));
                 Assert.Equal(4, Count(look, "Fish1"));
-                Assert.DoesNotContain("deposited FishingBait", log.ToString());
+                Assert.DoesNotContain("deposited FishingBait", w.Log);
             }
         }
 
@@ -262,7 +246,6 @@ namespace DvergrAllies.Tests
         public void Hunter_ArrowsComeFromTheChestAreSpentAndNeverDeposited()
         {
             using (var w = new World("[Jobs]", "ChestRetry = 3"))
-            using (var log = new Log())
             {
                 Setup(w, 0, "Bow", "spawn Deer 25 10", "give ArrowWood 51");
                 w.Order("Hunter", "Deer", "Crude bow");
@@ -284,7 +267,7 @@ namespace DvergrAllies.Tests
                 Assert.Equal(1, Count(look, "RawMeat"));
                 Assert.Equal(29, Count(look, "ArrowWood"));
                 Assert.Contains("Carrying Wood arrow x20", Hover());
-                Assert.DoesNotContain("deposited ArrowWood", log.ToString());
+                Assert.DoesNotContain("deposited ArrowWood", w.Log);
             }
         }
     }

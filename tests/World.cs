@@ -6,6 +6,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using DvergrAllies.Example;
 using UnityEngine;
 using Xunit;
@@ -20,6 +21,7 @@ namespace DvergrAllies.Tests
         public readonly StringWriter Output = new StringWriter();
         public Host Host { get; private set; }
         private readonly TextWriter console = Console.Out;
+        private readonly StringBuilder said = new StringBuilder();
 
         // The plug-in's log lines land in Output too. Settings lines ("[Section]", "Key = value")
         // are written into the config file before the start.
@@ -57,9 +59,13 @@ namespace DvergrAllies.Tests
         public string Said()
         {
             var s = Output.ToString();
+            said.Append(s);
             Output.GetStringBuilder().Clear();
             return s;
         }
+
+        // All they printed since the start.
+        public string Log => said + Output.ToString();
 
         public static T Nearest<T>(Vector3 at) where T : Component =>
             UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).OrderBy(c => Vector3.Distance(c.transform.position, at)).FirstOrDefault();
