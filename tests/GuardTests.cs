@@ -31,6 +31,16 @@ namespace DvergrAllies.Tests
             return jobs;
         }
 
+        // The woodcutter once it has picked up the first wood of a beech.
+        private static DvergrJobs CarryingWoodcutter(World w)
+        {
+            var jobs = Woodcutter(w);
+            w.Run("spawn Beech1 10 6");
+            for (int i = 0; i < 2000 && jobs.Bag.Total == 0; i++) w.Host.Frames(1);
+            Assert.True(jobs.Bag.Total > 0);
+            return jobs;
+        }
+
         private static string Hover(DvergrJobs jobs) => GUIRecorder.Plain(jobs.GetComponent<Tameable>().GetHoverText());
 
         [Fact]
@@ -153,10 +163,7 @@ namespace DvergrAllies.Tests
         {
             using (var w = new World())
             {
-                var jobs = Woodcutter(w);
-                w.Run("spawn Beech1 10 6");
-                for (int i = 0; i < 2000 && jobs.Bag.Total == 0; i++) w.Host.Frames(1);
-                Assert.True(jobs.Bag.Total > 0);
+                var jobs = CarryingWoodcutter(w);
                 var fell = jobs.transform.position;
                 w.Run("kill Dverger");
                 var loose = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
@@ -171,9 +178,7 @@ namespace DvergrAllies.Tests
         {
             using (var w = new World())
             {
-                var jobs = Woodcutter(w);
-                w.Run("spawn Beech1 10 6");
-                for (int i = 0; i < 2000 && jobs.Bag.Total == 0; i++) w.Host.Frames(1);
+                var jobs = CarryingWoodcutter(w);
                 string hover = Hover(jobs);
                 Assert.Contains("Woodcutter (Wood): ", hover);
                 Assert.Matches(@"Carrying Wood x\d+", hover);
