@@ -141,6 +141,22 @@ namespace DvergrAllies.Tests
             }
         }
 
+        // A deer behind a rock stays out of sight where the hunter stops: after twelve stuck seconds it is skipped,
+        // not counted as a kill, and the deer in the open is hunted instead.
+        [Fact]
+        public void Hunter_SkipsAPreyItCannotSeeAndHuntsTheNext()
+        {
+            using (var w = new World())
+            {
+                Setup(w, 0, "Bow", "spawn Deer 27 3", "spawn rock4_copper 24 3", "spawn Deer -2 36", "give ArrowWood 50", "store ArrowWood");
+                w.Order("Hunter", "Deer", "Crude bow");
+                w.Run("wait 40");
+                Assert.Contains("its prey died at (-2.0, 32.0, 36.0)", w.Log);
+                Assert.DoesNotContain("its prey died at (27.0", w.Log);
+                Assert.Contains("Deer at (27.0, 32.0, 3.0)", Look(w));
+            }
+        }
+
         // What keeps a worker at its post: nothing of its kind in reach, a tool below the target's tier, a rock
         // above the health cap, a post with no water near.
         [Fact]

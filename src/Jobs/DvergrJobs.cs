@@ -75,8 +75,8 @@ namespace DvergrAllies.Jobs
         private ItemDrop collecting;        // the pickup being walked to, so a second in range is not grabbed first
         private float collectingSince;
         /// <summary>
-        /// Targets given up on, keyed by Key. Each stays out of FindTarget and hunting for the
-        /// configured skip time.
+        /// Targets and drops given up on, keyed by Key. Each stays out of FindTarget, hunting and
+        /// collecting for the configured skip time.
         /// </summary>
         private readonly SkipList skips = new SkipList();
         private JobBag bagCache = new JobBag();          // parsed copy of Bag, refreshed only when the ZDO string changes
@@ -786,9 +786,9 @@ namespace DvergrAllies.Jobs
                 collectingSince = Now;
                 if (collecting == null) return false;
             }
-            // Twelve seconds on one pickup give it up. Returning true keeps the step, and the next
-            // tick chooses again, possibly the same drop.
-            if (Now - collectingSince > 12f) { collecting = null; return true; }
+            // Twelve seconds on one pickup give it up for the skip time. Returning true keeps the
+            // step, and the next tick chooses another drop, if any.
+            if (Now - collectingSince > 12f) { skips.Skip(Key(collecting.gameObject), Now, ConfigManager.SkipTime.Value); collecting = null; return true; }
             var at = collecting.transform.position;
             float hd = Utils.DistanceXZ(transform.position, at);
             // Walks until within 2.5 m. Between 2.5 and 4 m it also grabs the drop once it has
@@ -823,7 +823,7 @@ namespace DvergrAllies.Jobs
 
         /// <summary>
         /// The nearest loose drop of <paramref name="item"/> (any item when null) within radius of the
-        /// spot, that is still or rolling slowly and has no player standing next to it.
+        /// spot, that is not skipped, is still or rolling slowly and has no player standing next to it.
         /// </summary>
         private ItemDrop NextDrop(Vector3 spot, float radius, string item)
         {
@@ -837,6 +837,7 @@ namespace DvergrAllies.Jobs
                 var d = c.GetComponentInParent<ItemDrop>();
                 if (d == null || d.m_nview == null || !d.m_nview.IsValid()) continue;
                 if (item != null && Utils.GetPrefabName(d.gameObject) != item) continue;
+                if (skips.IsSkipped(Key(d.gameObject), Now)) continue;
                 var rb = d.GetComponent<Rigidbody>();
                 // A speed above 0.2 m/s (0.04 squared) means the drop is still falling or rolling,
                 // so it is passed over this time.
@@ -1173,7 +1174,7 @@ namespace DvergrAllies.Jobs
             if (hd > 18f || !sees)
             {
                 SetState(JobState.Walking);
-                if (Stuck(12f)) { targetKey = Key(huntTarget.gameObject); Skip(); huntTarget = null; return Go(Step.Seek); }
+                if (Stuck(12f)) { targetKey = Key(huntTarget.gameObject); Skip(); huntTarget = null; hunting = false; return Go(Step.Seek); }
                 MoveTo(dt, huntTarget.transform.position, 10f, true);
                 return true;
             }
@@ -1242,7 +1243,7 @@ namespace DvergrAllies.Jobs
             return CollectTick(dt, spot, radius, Utils.GetPrefabName(collecting.gameObject));
         }
 
-        /// <summary>Nearest live character of the hunt's prey kind that is not tame or a player, inside the hunt radius.</summary>
+        /// <summary>Nearest live character of the hunt's prey kind that is not tame, a player or skipped, inside the hunt radius.</summary>
         private Character FindPrey()
         {
             var prefab = Arg;
@@ -1258,6 +1259,7 @@ namespace DvergrAllies.Jobs
                 if (ch == null || ch.IsDead() || ch.IsTamed() || ch.IsPlayer()) continue;
                 if (Utils.GetPrefabName(ch.gameObject) != prefab) continue;
                 if (Utils.DistanceXZ(ch.transform.position, post) > radius) continue;
+                if (skips.IsSkipped(Key(ch.gameObject), Now)) continue;
                 float d = Utils.DistanceXZ(ch.transform.position, transform.position);
                 if (d < bestD) { bestD = d; best = ch; }
             }
