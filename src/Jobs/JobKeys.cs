@@ -20,5 +20,6 @@ namespace DvergrAllies.Jobs
         public static readonly int State       = "dvergr_job_state".GetStableHashCode();
         public static readonly int Tamer       = "dvergr_job_tamer".GetStableHashCode();
         public static readonly int ToolPending = "dvergr_job_toolpend".GetStableHashCode();
+        public static readonly int ToolFrom    = "dvergr_job_toolfrom".GetStableHashCode();
     }
 }

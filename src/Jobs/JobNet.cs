@@ -351,7 +351,9 @@ namespace DvergrAllies.Jobs
                     return;
                 }
                 // Recorded before the tamer is answered, so a hand-over whose
-                // answer is lost is still settled later.
+                // answer is lost is still settled later. Only the peer that offered
+                // it may confirm or cancel it.
+                jobs.Z.Set(JobKeys.ToolFrom, sender);
                 jobs.Z.Set(JobKeys.ToolPending, $"{ticket}|{tool.Format()}");
                 pending[ticket] = (dvergr, tool, Time.realtimeSinceStartup);
                 Ack(sender, ticket, true, "");
@@ -445,6 +447,10 @@ namespace DvergrAllies.Jobs
                     {
                         ZRoutedRpc.instance.InvokeRoutedRPC(owner, RpcToolConfirm, Rehop(RpcToolConfirm, pkg));
                     }
+                    return;
+                }
+                if (jobs.Z.GetLong(JobKeys.ToolFrom, 0L) != sender)
+                {
                     return;
                 }
                 Settle(jobs, ticket, commit);
