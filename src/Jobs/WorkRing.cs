@@ -71,6 +71,12 @@ namespace DvergrAllies.Jobs
             line.material = mat;
         }
 
+        private void OnDestroy()
+        {
+            // The material was made in Build, so destroying the object does not free it.
+            if (line != null) { Object.Destroy(line.material); }
+        }
+
         private void Draw(Vector3 centre, float radius)
         {
             shownCentre = centre;
