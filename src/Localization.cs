@@ -358,11 +358,9 @@ namespace DvergrAllies
                 try
                 {
                     // AddTranslation answers to the exact language name Valheim uses ("English",
-                    // "German", "Portuguese_Brazilian").
-                    string language = kv.Key;
-                    // Each language is registered in its own try, so one rejected table does not
-                    // stop the others.
-                    loc.AddTranslation(ref language, kv.Value);
+                    // "German", "Portuguese_Brazilian"). Each language is registered in its own
+                    // try, so one rejected table does not stop the others.
+                    loc.AddTranslation(kv.Key, kv.Value);
                     // Only languages that registered without an exception are tallied. Merge adds
                     // only keys that exist in the English table, so each count is at most the
                     // English token count and shows how much of the mod a language covers.

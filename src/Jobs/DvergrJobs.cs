@@ -1317,10 +1317,9 @@ namespace DvergrAllies.Jobs
             fishTimer += dt;
             if (fishTimer < JobRules.FishSeconds(ConfigManager.FishInterval.Value, baited)) return true;
             fishTimer = 0f;
-            string fish = null;
             // The fish table is parsed from the config on every roll and rolled with the biome
             // name at the water point and a random value from 0 to 1.
-            fish = FishTable.Parse(ConfigManager.FishTable.Value, out int tableErrors).Roll(Heightmap.FindBiome(shoreWater).ToString(),
+            string fish = FishTable.Parse(ConfigManager.FishTable.Value, out int tableErrors).Roll(Heightmap.FindBiome(shoreWater).ToString(),
                 UnityEngine.Random.value);
             // No fish, or a name that is not an item, sets NoWater and logs once per change of
             // state. The timer is already reset, so the next roll waits a full interval.

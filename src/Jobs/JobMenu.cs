@@ -888,8 +888,7 @@ namespace DvergrAllies.Jobs
             // All layers are searched around the staged post; trigger colliders are ignored.
             foreach (var c in Physics.OverlapSphere(post, radius, ~0, QueryTriggerInteraction.Ignore))
             {
-                var col = c as Collider;
-                var container = col != null ? col.GetComponentInParent<Container>() : null;
+                var container = c != null ? c.GetComponentInParent<Container>() : null;
                 if (container == null || !seen.Add(container)) continue;
                 // Containers without a live network view are skipped because their key needs the
                 // stored prefab.

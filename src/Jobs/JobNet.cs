@@ -171,8 +171,7 @@ namespace DvergrAllies.Jobs
         {
             original.SetPos(0);
             var copy = new ZPackage();
-            ZDOID first = original.ReadZDOID();
-            copy.Write(first);
+            copy.Write(original.ReadZDOID());
             if (rpc == RpcOrder)
             {
                 copy.Write(original.ReadInt());

@@ -159,7 +159,7 @@ namespace DvergrAllies.Jobs
             overflow = rows.Count > visibleRows;
 
             // The scaled 420 content width plus both margins, capped at the screen width.
-            float w = Mathf.Min(GiltFrameTheme.S(420f) + margin * 2f, (float)Screen.width);
+            float w = Mathf.Min(GiltFrameTheme.S(420f) + margin * 2f, Screen.width);
             // The note's height is added only on overflow, matching DrawWindow, which draws the
             // note only then.
             float h = chrome + visibleRows * rowH + (overflow ? noteH : 0f);
