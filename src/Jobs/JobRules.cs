@@ -6,7 +6,6 @@
  */
 #nullable disable
 using System;
-using System.Globalization;
 
 namespace DvergrAllies.Jobs
 {
@@ -117,7 +116,5 @@ namespace DvergrAllies.Jobs
             // gives 20.
             return Math.Max(5f, interval) * (bait ? 0.5f : 1f);
         }
-
-        private static readonly CultureInfo IC = CultureInfo.InvariantCulture;
     }
 }
