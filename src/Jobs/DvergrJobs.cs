@@ -202,10 +202,10 @@ namespace DvergrAllies.Jobs
             // Example: want 1 on a rig that has a Staff Poke clip gets the pickaxe swing, want 1
             // on any other rig gets the axe swing, and want 3 gets whichever bow clip
             // FindSwingClips accepted.
-            AnimationClip override_ = want == 2 ? s_pickSwing
+            AnimationClip swing = want == 2 ? s_pickSwing
                 : want == 1 ? (staffRig ? s_pickSwing : s_axeSwing)
                 : s_bowFire;
-            if (override_ == null)
+            if (swing == null)
             {
                 ConfigManager.LogJobs($"{name}: no player swing clip found; it keeps its own attack");
                 return;
@@ -218,7 +218,7 @@ namespace DvergrAllies.Jobs
                 {
                     // The key stays the dvergr's clip and only the value changes, so the state
                     // machine keeps its states while the player clip plays.
-                    overrides[i] = new KeyValuePair<AnimationClip, AnimationClip>(overrides[i].Key, override_);
+                    overrides[i] = new KeyValuePair<AnimationClip, AnimationClip>(overrides[i].Key, swing);
                     bound++;
                 }
             }
@@ -1509,23 +1509,23 @@ namespace DvergrAllies.Jobs
             toolItemRaw = null;
         }
 
-        // ------------------------------------------------------------------ orders, called from JobOrders
+        // ------------------------------------------------------------------ orders, called from JobNet
 
         /// <summary>Sets job, state and post on the worker's ZDO and resets its AI for the new order.</summary>
         internal void ApplyOrder(JobKind kind, string arg, Vector3 post, string chest, long tamer, Player by)
         {
-            var nv = Z;
-            if (nv == null) return;
+            var zdo = Z;
+            if (zdo == null) return;
             // An order without a chest drops what the bag holds.
             var was = Kind;
             // The bag is dropped before the new job is written. An order whose job needs a chest
             // keeps the bag.
             if (!JobRules.NeedsChest(kind) && !Bag.IsEmpty) DropBag();
-            nv.Set(JobKeys.Job, (int)kind);
-            nv.Set(JobKeys.Arg, arg ?? "");
-            nv.Set(JobKeys.Post, post);
-            nv.Set(JobKeys.Chest, chest ?? "");
-            nv.Set(JobKeys.Tamer, tamer);
+            zdo.Set(JobKeys.Job, (int)kind);
+            zdo.Set(JobKeys.Arg, arg ?? "");
+            zdo.Set(JobKeys.Post, post);
+            zdo.Set(JobKeys.Chest, chest ?? "");
+            zdo.Set(JobKeys.Tamer, tamer);
             SetState(JobState.Idle);
             // Clears every in-memory step, target, arrow and shore field so that the new job
             // starts with a fresh search. The tool stays on the ZDO.
@@ -1540,12 +1540,12 @@ namespace DvergrAllies.Jobs
             {
                 m_ai.ResetPatrolPoint();
                 m_ai.SetFollowTarget(by.gameObject);
-                nv.Set(ZDOVars.s_follow, by.GetPlayerName());
+                zdo.Set(ZDOVars.s_follow, by.GetPlayerName());
             }
             else
             {
                 m_ai.SetFollowTarget(null);
-                nv.Set(ZDOVars.s_follow, "");
+                zdo.Set(ZDOVars.s_follow, "");
                 if (kind == JobKind.Stay || kind == JobKind.None) m_ai.SetPatrolPoint();
                 else if (kind == JobKind.Guard) m_ai.SetPatrolPoint(post);
                 else m_ai.ResetPatrolPoint();          // workers and the hunter roam around their post

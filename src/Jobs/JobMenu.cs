@@ -446,14 +446,14 @@ namespace DvergrAllies.Jobs
             // Room for the warning line is set aside only when there is a warning.
             var footer = missing != null ? GiltFrameTheme.Value.CalcHeight(new GUIContent(missing), body.width) + GiltFrameTheme.S(4f) : 0f;
             // Height of the button row plus a small gap, taken off the scroll area below.
-            var begin = GiltFrameTheme.Button.CalcHeight(new GUIContent("Start"), body.width) + GiltFrameTheme.S(8f);
+            var buttonRow = GiltFrameTheme.Button.CalcHeight(new GUIContent("Start"), body.width) + GiltFrameTheme.S(8f);
 
             GUILayout.BeginArea(body);
             GUILayout.BeginVertical();
 
             // Scrolls, because on a small screen the rows would otherwise run off the bottom.
             scroll = GUILayout.BeginScrollView(scroll, false, false, GUIStyle.none, GUI.skin.verticalScrollbar, GUIStyle.none,
-                GUILayout.Height(Mathf.Max(40f, body.height - begin - footer)));
+                GUILayout.Height(Mathf.Max(40f, body.height - buttonRow - footer)));
             // A failure while drawing the body is shown in the window rather than blanking it.
             try
             {
@@ -592,9 +592,9 @@ namespace DvergrAllies.Jobs
             {
                 // Copied so each deferred action keeps the kind of its own button.
                 var pick = k;
-                var picked = C(JobWords.Kind(k), KindTip(k));
+                var label = C(JobWords.Kind(k), KindTip(k));
                 var style = k == kind ? (GiltFrameTheme.Primary ?? GiltFrameTheme.Button) : GiltFrameTheme.Button;
-                if (GUILayout.Button(picked, style))
+                if (GUILayout.Button(label, style))
                     Later(() =>
                     {
                         // Compared when the action runs, so clicking the kind already chosen keeps

@@ -332,8 +332,8 @@ namespace DvergrAllies.Jobs
                     Ack(sender, ticket, false, DvergrText.Packed("$dva_net_not_tool"));
                     return;
                 }
-                GameObject made = ObjectDB.instance.GetItemPrefab(tool.Prefab);
-                string skill = made != null ? DvergrJobs.SkillOf(made.GetComponent<ItemDrop>()?.m_itemData) : null;
+                GameObject prefab = ObjectDB.instance.GetItemPrefab(tool.Prefab);
+                string skill = prefab != null ? DvergrJobs.SkillOf(prefab.GetComponent<ItemDrop>()?.m_itemData) : null;
                 if (skill != "Axes" && skill != "Pickaxes" && skill != "Fishing" && skill != "Bows")
                 {
                     Ack(sender, ticket, false, DvergrText.Packed("$dva_net_tool_kinds"));

@@ -165,12 +165,12 @@ namespace DvergrAllies.Jobs
             float h = chrome + visibleRows * rowH + (overflow ? noteH : 0f);
 
             size = new Vector2(w, h);
-            Rect r2 = Place(w, h);
-            LastRect = r2;
+            Rect placed = Place(w, h);
+            LastRect = placed;
 
             // GUIStyle.none gives the window no background of its own; DrawWindow paints the panel
             // and frame itself.
-            GUI.Window(WindowHash, r2, _ => DrawWindow(), GUIContent.none, GUIStyle.none);
+            GUI.Window(WindowHash, placed, _ => DrawWindow(), GUIContent.none, GUIStyle.none);
             // Raised every frame so the popup stays above the JobMenu window drawn just before it.
             GUI.BringWindowToFront(WindowHash);
         }
